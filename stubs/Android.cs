@@ -45,7 +45,7 @@ namespace Android.App
             foreach (var element in Load($"Resources/layout/{name}.xml").DescendantsAndSelf().Where(e => e.Attribute(Schema + "id") != null))
             {
                 var id = typeof(ResourceConstant.Id).GetField(element.Attribute(Schema + "id").Value.Split('/')[1]);
-                views[(int)id.GetValue(null)] = (View)Activator.CreateInstance(GetType().Assembly.GetTypes().First(t => t.Name == element.Name.LocalName), this);
+                views[(int)id.GetValue(null)] = (View)Activator.CreateInstance(typeof(View).Assembly.GetTypes().First(t => t.Name == element.Name.LocalName), this);
             }
         }
 

@@ -52,7 +52,7 @@ namespace LorriVo.Tests
             var server = "http://127.0.0.1:18431/";
             using var listener = new HttpListener { Prefixes = { server } };
             listener.Start();
-            listener.GetContextAsync().ContinueWith(c => c.Result.Response.Close(new byte[] { 1 }, false));
+            listener.GetContextAsync().ContinueWith(c => c.Result.Response.Close(new byte[] { 1, 2, 3 }, false));
             var output = Run($"share {server}a.jpg Nice shoes");
             SpinWait.SpinUntil(() => output.ToString().Contains("CHOOSER"), 10000);
             Assert.Equal("start android.intent.action.CHOOSER TITLE=اشتراک‌گذاری محصول INTENT=android.intent.action.SEND image/* STREAM=content://com.lorrivo.app.fileprovider/cache/shared_image.jpg TEXT=Nice shoes GrantReadUriPermission", output.ToString().Split('\n')[5]);
