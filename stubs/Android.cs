@@ -113,7 +113,7 @@ namespace Android.Content
         internal static List<(BroadcastReceiver Receiver, IntentFilter Filter, Context Context)> receivers;
         internal static Type started;
         internal static XElement Load(string path) => XDocument.Load(Path.Combine(AppContext.BaseDirectory, path)).Root;
-        internal static XElement Manifest => Load("AndroidManifest.xml");
+        internal static readonly XElement Manifest = Load("AndroidManifest.xml");
         public string PackageName => (string)Manifest.Attribute("package");
         public PackageManager PackageManager => new();
         public Java.IO.File CacheDir => new(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), PackageName)).FullName);
