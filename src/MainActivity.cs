@@ -136,16 +136,22 @@ namespace LorriVo
     public class NetworkChangeReceiver : BroadcastReceiver
     {
         private WebView _webView;
+        private bool _isConnected;
 
         public NetworkChangeReceiver(WebView webView)
         {
             _webView = webView;
+            _isConnected = IsNetworkAvailable(webView.Context);
         }
 
         public override void OnReceive(Context context, Intent intent)
         {
             bool isConnected = IsNetworkAvailable(context);
-            _webView.LoadUrl(isConnected ? "https://app.shop.example" : "file:///android_asset/no_connection.html");
+            if (isConnected != _isConnected)
+            {
+                _isConnected = isConnected;
+                _webView.LoadUrl(isConnected ? "https://app.shop.example" : "file:///android_asset/no_connection.html");
+            }
         }
 
         private bool IsNetworkAvailable(Context context)

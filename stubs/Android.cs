@@ -56,11 +56,8 @@ namespace Android.App
             receivers = new();
             var type = typeof(Activity).Assembly.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             var activity = Launch(type);
-            if (type.GetCustomAttribute<ActivityAttribute>().NoHistory)
-            {
-                SpinWait.SpinUntil(() => activity.finished);
-                activity = Launch(started);
-            }
+            SpinWait.SpinUntil(() => activity.finished);
+            activity = Launch(started);
             var web = activity.views.Values.OfType<WebView>().First();
             for (string line; !activity.finished && (line = Console.ReadLine()) != null;)
             {
@@ -73,8 +70,9 @@ namespace Android.App
                 {
                     web.LoadUrl(words[1]);
                 }
-                else if (words[0] is "online" or "offline" && online != (online = words[0] == "online"))
+                else if (words[0] is "online" or "offline")
                 {
+                    online = words[0] == "online";
                     foreach (var (receiver, filter, context) in receivers.FindAll(r => r.Filter.Action == "android.net.conn.CONNECTIVITY_CHANGE"))
                     {
                         receiver.OnReceive(context, new Intent(filter.Action));
@@ -117,7 +115,7 @@ namespace Android.Content
         public string PackageName => (string)Manifest.Attribute("package");
         public PackageManager PackageManager => new();
         public Java.IO.File CacheDir => new(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), PackageName)).FullName);
-        public object GetSystemService(string name) => name == ConnectivityService ? new Android.Net.ConnectivityManager() : null;
+        public object GetSystemService(string name) => new Android.Net.ConnectivityManager();
         public void RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => receivers.Add((receiver, filter, this));
         public void UnregisterReceiver(BroadcastReceiver receiver) => receivers.RemoveAll(r => r.Receiver == receiver);
 

@@ -27,7 +27,7 @@ namespace LorriVo.Tests
         [Fact]
         public void NetworkChangesSwapTheOfflinePageAndTheShop()
         {
-            var lines = Run("online\noffline", "offline").ToString().Split('\n');
+            var lines = Run("online\nonline\noffline", "offline").ToString().Split('\n');
             Assert.Equal("load file:///android_asset/no_connection.html", lines[3]);
             Assert.Equal("load https://app.shop.example", lines[5]);
             Assert.Equal(lines[3], lines[7]);
